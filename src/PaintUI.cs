@@ -1530,6 +1530,8 @@ namespace MechaChameleon
             if (scale != 1f) GUI.matrix = Matrix4x4.TRS(Vector3.zero, Quaternion.identity, new Vector3(scale, scale, 1f));
 
             DrawColourPanel();
+            // The body/camera readout the Diagnostics setting promises, just above the status line.
+            if (Plugin.Diagnostics.Value && target != null) GUI.Label(new Rect(panel.x + Pad, panel.yMax - Pad - 28f, panel.width - 32f, 28f), target.Diagnostics, stSmall);
             DrawLegend();
             // The drawer and button come after the panel and legend so they are painted on top.
             DrawPresets();
