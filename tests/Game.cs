@@ -74,6 +74,15 @@ namespace MechaChameleon.Tests
 
         public void Open() => Run("key F6", "wait 25");
 
+        /// <summary>
+        /// Runs frames until the condition holds or the frames run out; whether it holds.
+        /// </summary>
+        public bool Until(Func<bool> condition, int frames = 600)
+        {
+            for (int i = 0; i < frames && !condition(); i++) Run("wait 1");
+            return condition();
+        }
+
         public string Log => log.ToString();
 
         public PlayerControllerB Player => StartOfRound.Instance.localPlayerController;
