@@ -147,6 +147,23 @@ namespace MechaChameleon.Tests
             owner.deadBody = corpse;
             Assert.True(g.Until(() => corpseBody.sharedMaterial == worn, 120));
 
+            // A client joining later is sent the host's suit and client 1's from the host's cache.
+            NetworkManager late = new GameObject("LateClient").AddComponent<NetworkManager>();
+            Assert.True(late.StartClient("127.0.0.1", port));
+            var owners = new HashSet<ulong>();
+            late.CustomMessagingManager.RegisterNamedMessageHandler("MC_Data", (id, r) =>
+            {
+                r.ReadValueSafe(out ulong o);
+                owners.Add(o);
+            });
+            Assert.True(g.Until(() => late.IsConnectedClient, 60));
+            using (var hello = new FastBufferWriter(8, Allocator.Temp))
+            {
+                hello.WriteValueSafe((byte)1);
+                late.CustomMessagingManager.SendNamedMessage("MC_Hello", NetworkManager.ServerClientId, hello);
+            }
+            Assert.True(g.Until(() => owners.SetEquals(new ulong[] { 0, 1 }), 300));
+
             // With SyncPaint off the host stops answering and applying.
             Plugin.NetSync.Value = false;
             g.Run("wait 2");

@@ -120,7 +120,7 @@ namespace UnityEngine.InputSystem
         internal void Step()
         {
             foreach (KeyControl k in keys.Values) k.Step();
-            while (typed.Count > 0) onTextInput?.Invoke(typed.Dequeue());
+            while (typed.TryDequeue(out char c)) onTextInput?.Invoke(c);
         }
 
         internal void Clear()
