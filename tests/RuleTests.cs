@@ -1,8 +1,9 @@
 /*
  * The rules, branches and error paths the jobs rest on: the paint codec, undo limits, loading paint
  * of another size, the preset library's handling of folders on disk, the eyedropper's screen-pixel
- * setting, the camera's clamps, the input gate without a manager, a player without a camera, a body
- * mesh that is not readable, and remote suits reaching LODs and corpses.
+ * setting, the camera's clamps, forced direct drawing, the input gate without a manager, a player
+ * without a camera and a body mesh that is not readable. Remote suits on LODs and corpses are
+ * checked with lobby sync.
  */
 using System;
 using System.IO;
@@ -153,6 +154,15 @@ namespace MechaChameleon.Tests
             Assert.Equal(280f, cam.eulerAngles.x, 1);
             g.Run("hold LeftShift", "press middle", "mouse 4000 4000", "release middle", "release LeftShift");
             Assert.Equal(3.5f, cam.position.x, 2);
+        }
+
+        [Fact]
+        public void ForceDirectDrawDrawsTheBodyDirectlyFromTheStart()
+        {
+            using var g = new Game("[Debug]\nDiagnostics = true\nForceDirectDraw = true\n");
+            g.Open();
+            Assert.True(g.Shows("DIRECT"));
+            Assert.DoesNotContain("never became visible", g.Log);
         }
 
         [Fact]

@@ -75,8 +75,8 @@ public static class Program
 
         Paths.ConfigPath = Path.GetFullPath(Path.Combine(dir, "BepInEx", "config"));
         // Listed under the GUIDs the plug-in looks up.
-        if (mods.Contains("morecompany")) Chainloader.AddLoaded("notnotnotswipez-MoreCompany", "MoreCompany");
-        if (mods.Contains("lethalconfig")) Chainloader.AddLoaded("ainavt.lc.lethalconfig", "LethalConfig");
+        if (mods.Contains("morecompany")) Chainloader.AddLoaded("notnotnotswipez-MoreCompany");
+        if (mods.Contains("lethalconfig")) Chainloader.AddLoaded("ainavt.lc.lethalconfig");
         Chainloader.LoadPlugin<MechaChameleon.Plugin>();
         ShipScene.Build(mods.Contains("morecompany"));
 

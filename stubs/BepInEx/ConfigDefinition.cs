@@ -33,16 +33,6 @@ namespace BepInEx.Configuration
             return other != null && string.Equals(Section, other.Section) && string.Equals(Key, other.Key);
         }
 
-        public override bool Equals(object obj)
-        {
-            return Equals(obj as ConfigDefinition);
-        }
-
-        public override int GetHashCode()
-        {
-            return HashCode.Combine(Section, Key);
-        }
-
         /// <summary>
         /// "Section.Key", as in BepInEx.
         /// </summary>

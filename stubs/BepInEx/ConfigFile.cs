@@ -25,13 +25,6 @@ namespace BepInEx.Configuration
         private bool holdSaves;
 
         /// <summary>
-        /// Reads the file if it exists; otherwise writes an empty one when saveOnInit is true.
-        /// </summary>
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null)
-        {
-        }
-
-        /// <summary>
         /// BaseUnityPlugin passes its metadata, which puts the "created by plugin" header on top.
         /// </summary>
         internal ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)

@@ -31,11 +31,6 @@ namespace BepInEx.Logging
             Console.Out.WriteLine($"[{level}: {SourceName}] {data}");
         }
 
-        public void LogFatal(object data)
-        {
-            Log(LogLevel.Fatal, data);
-        }
-
         public void LogError(object data)
         {
             Log(LogLevel.Error, data);
@@ -46,19 +41,9 @@ namespace BepInEx.Logging
             Log(LogLevel.Warning, data);
         }
 
-        public void LogMessage(object data)
-        {
-            Log(LogLevel.Message, data);
-        }
-
         public void LogInfo(object data)
         {
             Log(LogLevel.Info, data);
-        }
-
-        public void LogDebug(object data)
-        {
-            Log(LogLevel.Debug, data);
         }
     }
 }

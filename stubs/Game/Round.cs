@@ -86,5 +86,4 @@ public class IngamePlayerSettings : MonoBehaviour
 /// </summary>
 public class DeadBodyInfo : MonoBehaviour
 {
-    public PlayerControllerB playerScript;
 }

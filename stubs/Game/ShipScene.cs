@@ -250,8 +250,6 @@ public static class ShipScene
         public Mesh Build(string name)
         {
             var m = new Mesh { name = name, vertices = verts.ToArray(), uv = uvs.ToArray(), triangles = tris.ToArray(), boneWeights = weights.ToArray() };
-            m.RecalculateNormals();
-            m.RecalculateBounds();
             return m;
         }
     }

@@ -33,16 +33,6 @@ namespace Unity.Netcode
         }
 
         /// <summary>
-        /// Bytes written so far.
-        /// </summary>
-        public int Length => length;
-
-        /// <summary>
-        /// Bytes the buffer holds right now, before it would have to grow.
-        /// </summary>
-        public int Capacity => buffer == null ? 0 : buffer.Length;
-
-        /// <summary>
         /// Writes the raw bytes of an unmanaged value. Throws OverflowException past the capacity.
         /// </summary>
         public void WriteValueSafe<T>(in T value) where T : unmanaged

@@ -82,14 +82,6 @@ namespace Unity.Netcode
         public bool IsListening { get; private set; }
         public bool IsServer { get; private set; }
         /// <summary>
-        /// There is no dedicated server here, so every server is a host.
-        /// </summary>
-        public bool IsHost => IsServer;
-        /// <summary>
-        /// The host is a client too, so this is true whenever a session runs.
-        /// </summary>
-        public bool IsClient => IsListening;
-        /// <summary>
         /// Host: true while listening. Client: true once the host has sent its id.
         /// </summary>
         public bool IsConnectedClient { get; private set; }

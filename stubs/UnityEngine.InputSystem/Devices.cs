@@ -49,13 +49,6 @@ namespace UnityEngine.InputSystem
         internal void Clear() => held = now = before = false;
     }
 
-    public sealed class KeyControl : ButtonControl
-    {
-        internal KeyControl(Key key) { keyCode = key; }
-
-        public Key keyCode { get; }
-    }
-
     public sealed class AxisControl
     {
         internal float value;
@@ -79,33 +72,33 @@ namespace UnityEngine.InputSystem
 
     public sealed class Keyboard
     {
-        private readonly Dictionary<Key, KeyControl> keys = new Dictionary<Key, KeyControl>();
+        private readonly Dictionary<Key, ButtonControl> keys = new Dictionary<Key, ButtonControl>();
         private readonly Queue<char> typed = new Queue<char>();
 
         internal Keyboard()
         {
-            foreach (Key k in Enum.GetValues(typeof(Key))) keys[k] = new KeyControl(k);
+            foreach (Key k in Enum.GetValues(typeof(Key))) keys[k] = new ButtonControl();
         }
 
         public static Keyboard current { get; } = new Keyboard();
 
         public event Action<char> onTextInput;
 
-        public KeyControl this[Key key] => keys[key];
+        public ButtonControl this[Key key] => keys[key];
 
-        public KeyControl escapeKey => keys[Key.Escape];
-        public KeyControl enterKey => keys[Key.Enter];
-        public KeyControl numpadEnterKey => keys[Key.NumpadEnter];
-        public KeyControl backspaceKey => keys[Key.Backspace];
-        public KeyControl spaceKey => keys[Key.Space];
-        public KeyControl leftAltKey => keys[Key.LeftAlt];
-        public KeyControl rightAltKey => keys[Key.RightAlt];
-        public KeyControl leftShiftKey => keys[Key.LeftShift];
-        public KeyControl rightShiftKey => keys[Key.RightShift];
-        public KeyControl leftCtrlKey => keys[Key.LeftCtrl];
-        public KeyControl rightCtrlKey => keys[Key.RightCtrl];
-        public KeyControl zKey => keys[Key.Z];
-        public KeyControl rKey => keys[Key.R];
+        public ButtonControl escapeKey => keys[Key.Escape];
+        public ButtonControl enterKey => keys[Key.Enter];
+        public ButtonControl numpadEnterKey => keys[Key.NumpadEnter];
+        public ButtonControl backspaceKey => keys[Key.Backspace];
+        public ButtonControl spaceKey => keys[Key.Space];
+        public ButtonControl leftAltKey => keys[Key.LeftAlt];
+        public ButtonControl rightAltKey => keys[Key.RightAlt];
+        public ButtonControl leftShiftKey => keys[Key.LeftShift];
+        public ButtonControl rightShiftKey => keys[Key.RightShift];
+        public ButtonControl leftCtrlKey => keys[Key.LeftCtrl];
+        public ButtonControl rightCtrlKey => keys[Key.RightCtrl];
+        public ButtonControl zKey => keys[Key.Z];
+        public ButtonControl rKey => keys[Key.R];
 
         /// <summary>
         /// Host side: holds or lets go of a key from the next frame on.
@@ -119,13 +112,13 @@ namespace UnityEngine.InputSystem
 
         internal void Step()
         {
-            foreach (KeyControl k in keys.Values) k.Step();
+            foreach (ButtonControl k in keys.Values) k.Step();
             while (typed.TryDequeue(out char c)) onTextInput?.Invoke(c);
         }
 
         internal void Clear()
         {
-            foreach (KeyControl k in keys.Values) k.Clear();
+            foreach (ButtonControl k in keys.Values) k.Clear();
             typed.Clear();
             onTextInput = null;
         }

@@ -25,7 +25,5 @@ namespace UnityEngine
             if (clip == null) return;
             Console.WriteLine("[Audio] " + clip.name);
         }
-
-        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
     }
 }

@@ -36,8 +36,6 @@ namespace UnityEngine
 
         public Matrix4x4 projectionMatrix => Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane);
 
-        public Matrix4x4 worldToCameraMatrix => Matrix4x4.TRS(transform.position, transform.rotation, new Vector3(1f, 1f, -1f)).inverse;
-
         public void Render() => RenderNow();
 
         internal void RenderNow()

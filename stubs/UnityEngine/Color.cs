@@ -30,47 +30,9 @@ public struct Color : IEquatable<Color>
         a = 1f;
     }
 
-    public float this[int index]
-    {
-        get
-        {
-            switch (index)
-            {
-                case 0: return r;
-                case 1: return g;
-                case 2: return b;
-                case 3: return a;
-                default: throw new IndexOutOfRangeException("Invalid Color index(" + index + ")!");
-            }
-        }
-        set
-        {
-            switch (index)
-            {
-                case 0: r = value; break;
-                case 1: g = value; break;
-                case 2: b = value; break;
-                case 3: a = value; break;
-                default: throw new IndexOutOfRangeException("Invalid Color index(" + index + ")!");
-            }
-        }
-    }
-
-    public static Color red => new Color(1f, 0f, 0f, 1f);
-    public static Color green => new Color(0f, 1f, 0f, 1f);
-    public static Color blue => new Color(0f, 0f, 1f, 1f);
     public static Color white => new Color(1f, 1f, 1f, 1f);
     public static Color black => new Color(0f, 0f, 0f, 1f);
-    // The engine's yellow is not pure (1, 1, 0).
-    public static Color yellow => new Color(1f, 0.921568632f, 0.0156862754f, 1f);
-    public static Color cyan => new Color(0f, 1f, 1f, 1f);
-    public static Color magenta => new Color(1f, 0f, 1f, 1f);
-    public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1f);
-    public static Color grey => new Color(0.5f, 0.5f, 0.5f, 1f);
     public static Color clear => new Color(0f, 0f, 0f, 0f);
-
-    /// <summary>Luma of the gamma-space colour (0.299 r + 0.587 g + 0.114 b).</summary>
-    public float grayscale => 0.299f * r + 0.587f * g + 0.114f * b;
 
     public static Color Lerp(Color a, Color b, float t)
     {
@@ -166,18 +128,12 @@ public struct Color : IEquatable<Color>
             H += 1f;
     }
 
-    public static Color operator +(Color a, Color b) => new Color(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a);
-    public static Color operator -(Color a, Color b) => new Color(a.r - b.r, a.g - b.g, a.b - b.b, a.a - b.a);
     public static Color operator *(Color a, Color b) => new Color(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a);
-    public static Color operator *(Color a, float b) => new Color(a.r * b, a.g * b, a.b * b, a.a * b);
-    public static Color operator *(float b, Color a) => new Color(a.r * b, a.g * b, a.b * b, a.a * b);
-    public static Color operator /(Color a, float b) => new Color(a.r / b, a.g / b, a.b / b, a.a / b);
 
     public static bool operator ==(Color lhs, Color rhs) => (Vector4)lhs == (Vector4)rhs;
     public static bool operator !=(Color lhs, Color rhs) => !(lhs == rhs);
 
     public static implicit operator Vector4(Color c) => new Vector4(c.r, c.g, c.b, c.a);
-    public static implicit operator Color(Vector4 v) => new Color(v.x, v.y, v.z, v.w);
 
     public bool Equals(Color other) => r.Equals(other.r) && g.Equals(other.g) && b.Equals(other.b) && a.Equals(other.a);
     public override bool Equals(object other) => other is Color c && Equals(c);
@@ -211,19 +167,6 @@ public struct Color32
     }
 
     public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
-
-    /// <summary>t is clamped to 0..1; channels are truncated, not rounded.</summary>
-    public static Color32 Lerp(Color32 a, Color32 b, float t)
-    {
-        t = Mathf.Clamp01(t);
-        return new Color32(
-            (byte)(a.r + (b.r - a.r) * t),
-            (byte)(a.g + (b.g - a.g) * t),
-            (byte)(a.b + (b.b - a.b) * t),
-            (byte)(a.a + (b.a - a.a) * t));
-    }
-
-    public override string ToString() => string.Format(CultureInfo.InvariantCulture, "RGBA({0}, {1}, {2}, {3})", r, g, b, a);
 }
 
 public static class ColorUtility
@@ -232,77 +175,5 @@ public static class ColorUtility
     {
         Color32 c = color;
         return string.Format(CultureInfo.InvariantCulture, "{0:X2}{1:X2}{2:X2}", c.r, c.g, c.b);
-    }
-
-    public static string ToHtmlStringRGBA(Color color)
-    {
-        Color32 c = color;
-        return string.Format(CultureInfo.InvariantCulture, "{0:X2}{1:X2}{2:X2}{3:X2}", c.r, c.g, c.b, c.a);
-    }
-
-    /// <summary>
-    /// Accepts #RGB, #RGBA, #RRGGBB, #RRGGBBAA (alpha 255 when absent) or a colour name; names use
-    /// the HTML values (green is #008000, yellow #FFFF00, grey #808080). On failure color is black.
-    /// </summary>
-    public static bool TryParseHtmlString(string htmlString, out Color color)
-    {
-        color = new Color(0f, 0f, 0f, 1f);
-        if (string.IsNullOrEmpty(htmlString))
-            return false;
-
-        if (htmlString[0] != '#')
-        {
-            Color32 named;
-            switch (htmlString.ToLowerInvariant())
-            {
-                case "red": named = new Color32(255, 0, 0, 255); break;
-                case "green": named = new Color32(0, 128, 0, 255); break;
-                case "blue": named = new Color32(0, 0, 255, 255); break;
-                case "white": named = new Color32(255, 255, 255, 255); break;
-                case "black": named = new Color32(0, 0, 0, 255); break;
-                case "yellow": named = new Color32(255, 255, 0, 255); break;
-                case "cyan": named = new Color32(0, 255, 255, 255); break;
-                case "magenta": named = new Color32(255, 0, 255, 255); break;
-                case "gray": named = new Color32(128, 128, 128, 255); break;
-                case "grey": named = new Color32(128, 128, 128, 255); break;
-                case "clear": named = new Color32(0, 0, 0, 0); break;
-                default: return false;
-            }
-            color = named;
-            return true;
-        }
-
-        string hex = htmlString.Substring(1);
-        int[] d = new int[hex.Length];
-        for (int i = 0; i < hex.Length; i++)
-        {
-            d[i] = HexDigit(hex[i]);
-            if (d[i] < 0)
-                return false;
-        }
-
-        Color32 c;
-        switch (hex.Length)
-        {
-            // One digit per channel: #F80 is #FF8800.
-            case 3: c = new Color32((byte)(d[0] * 17), (byte)(d[1] * 17), (byte)(d[2] * 17), 255); break;
-            case 4: c = new Color32((byte)(d[0] * 17), (byte)(d[1] * 17), (byte)(d[2] * 17), (byte)(d[3] * 17)); break;
-            case 6: c = new Color32((byte)(d[0] * 16 + d[1]), (byte)(d[2] * 16 + d[3]), (byte)(d[4] * 16 + d[5]), 255); break;
-            case 8: c = new Color32((byte)(d[0] * 16 + d[1]), (byte)(d[2] * 16 + d[3]), (byte)(d[4] * 16 + d[5]), (byte)(d[6] * 16 + d[7])); break;
-            default: return false;
-        }
-        color = c;
-        return true;
-    }
-
-    private static int HexDigit(char ch)
-    {
-        if (ch >= '0' && ch <= '9')
-            return ch - '0';
-        if (ch >= 'a' && ch <= 'f')
-            return ch - 'a' + 10;
-        if (ch >= 'A' && ch <= 'F')
-            return ch - 'A' + 10;
-        return -1;
     }
 }

@@ -115,10 +115,7 @@ namespace UnityEngine
         public static int frameCount { get; private set; }
         public static float time { get; private set; }
         public static float unscaledTime => time;
-        public static float realtimeSinceStartup => time;
-        public static float deltaTime => Step;
         public static float unscaledDeltaTime => Step;
-        public static float timeScale { get; set; } = 1f;
 
         internal static void Advance()
         {

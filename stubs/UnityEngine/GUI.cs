@@ -21,9 +21,6 @@ namespace UnityEngine
 
     public sealed class Font : Object
     {
-        public Font() { }
-
-        public Font(string name) { this.name = name; }
     }
 
     public class GUIStyleState
@@ -98,13 +95,9 @@ namespace UnityEngine
             matrix = Matrix4x4.identity;
         }
 
-        public static void Label(Rect position, string text) => labels.Add(text);
-
         public static void Label(Rect position, string text, GUIStyle style) => labels.Add(text);
 
         public static void DrawTexture(Rect position, Texture image) { }
-
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) { }
 
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) { }
 

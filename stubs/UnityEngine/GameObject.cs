@@ -16,19 +16,12 @@ namespace UnityEngine
         private bool active = true;
         private int layerIndex;
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name)
         {
             this.name = name;
             var t = new Transform();
             t.Attach(this);
             components.Add(t);
-        }
-
-        public GameObject(string name, params Type[] types) : this(name)
-        {
-            foreach (Type t in types) AddComponent(t);
         }
 
         public Transform transform => (Transform)components[0];
@@ -70,8 +63,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
 
-        public Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType);
-
         public T[] GetComponents<T>() => components.OfType<T>().ToArray();
 
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
@@ -88,16 +79,6 @@ namespace UnityEngine
             if (!includeInactive && !go.activeInHierarchy) return;
             found.AddRange(go.components.OfType<T>());
             foreach (Transform child in go.transform.children) Collect(child.gameObject, includeInactive, found);
-        }
-
-        public T GetComponentInParent<T>()
-        {
-            for (Transform t = transform; t != null; t = t.parent)
-            {
-                T c = t.gameObject.GetComponent<T>();
-                if (c != null) return c;
-            }
-            return default;
         }
 
         /// <summary>
@@ -152,8 +133,6 @@ namespace UnityEngine
             set { if (owner != null) owner.name = value; else base.name = value; }
         }
 
-        public string tag { get; set; } = "Untagged";
-
         public T GetComponent<T>() => owner.GetComponent<T>();
 
         public T[] GetComponents<T>() => owner.GetComponents<T>();
@@ -161,8 +140,6 @@ namespace UnityEngine
         public T GetComponentInChildren<T>(bool includeInactive = false) => owner.GetComponentInChildren<T>(includeInactive);
 
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => owner.GetComponentsInChildren<T>(includeInactive);
-
-        public T GetComponentInParent<T>() => owner.GetComponentInParent<T>();
 
         internal override void DestroyNow()
         {

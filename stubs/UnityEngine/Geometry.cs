@@ -7,7 +7,7 @@ using System.Globalization;
 
 namespace UnityEngine;
 
-public struct Rect : IEquatable<Rect>
+public struct Rect
 {
     private float m_XMin;
     private float m_YMin;
@@ -22,42 +22,10 @@ public struct Rect : IEquatable<Rect>
         m_Height = height;
     }
 
-    public Rect(Vector2 position, Vector2 size)
-    {
-        m_XMin = position.x;
-        m_YMin = position.y;
-        m_Width = size.x;
-        m_Height = size.y;
-    }
-
-    public static Rect zero => new Rect(0f, 0f, 0f, 0f);
-
-    public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) => new Rect(xmin, ymin, xmax - xmin, ymax - ymin);
-
     public float x { get => m_XMin; set => m_XMin = value; }
     public float y { get => m_YMin; set => m_YMin = value; }
     public float width { get => m_Width; set => m_Width = value; }
     public float height { get => m_Height; set => m_Height = value; }
-
-    public Vector2 position
-    {
-        get => new Vector2(m_XMin, m_YMin);
-        set
-        {
-            m_XMin = value.x;
-            m_YMin = value.y;
-        }
-    }
-
-    public Vector2 size
-    {
-        get => new Vector2(m_Width, m_Height);
-        set
-        {
-            m_Width = value.x;
-            m_Height = value.y;
-        }
-    }
 
     /// <summary>Setting the centre moves the rect and keeps its size.</summary>
     public Vector2 center
@@ -106,26 +74,9 @@ public struct Rect : IEquatable<Rect>
     }
 
     public bool Contains(Vector2 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
-
-    /// <summary>Tests x and y only.</summary>
-    public bool Contains(Vector3 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
-
-    public bool Overlaps(Rect other) => other.xMax > xMin && other.xMin < xMax && other.yMax > yMin && other.yMin < yMax;
-
-    public static bool operator ==(Rect lhs, Rect rhs) => lhs.x == rhs.x && lhs.y == rhs.y && lhs.width == rhs.width && lhs.height == rhs.height;
-    public static bool operator !=(Rect lhs, Rect rhs) => !(lhs == rhs);
-
-    public bool Equals(Rect other) => x.Equals(other.x) && y.Equals(other.y) && width.Equals(other.width) && height.Equals(other.height);
-    public override bool Equals(object other) => other is Rect r && Equals(r);
-    public override int GetHashCode() => x.GetHashCode() ^ (width.GetHashCode() << 2) ^ (y.GetHashCode() >> 2) ^ (height.GetHashCode() >> 1);
-
-    public override string ToString()
-    {
-        return string.Format(CultureInfo.InvariantCulture, "(x:{0:F2}, y:{1:F2}, width:{2:F2}, height:{3:F2})", x, y, width, height);
-    }
 }
 
-public struct RectInt : IEquatable<RectInt>
+public struct RectInt
 {
     private int m_XMin;
     private int m_YMin;
@@ -140,8 +91,6 @@ public struct RectInt : IEquatable<RectInt>
         m_Height = height;
     }
 
-    public int x { get => m_XMin; set => m_XMin = value; }
-    public int y { get => m_YMin; set => m_YMin = value; }
     public int width { get => m_Width; set => m_Width = value; }
     public int height { get => m_Height; set => m_Height = value; }
 
@@ -179,18 +128,9 @@ public struct RectInt : IEquatable<RectInt>
         get => Math.Max(m_YMin, m_YMin + m_Height);
         set => m_Height = value - m_YMin;
     }
-
-    public bool Equals(RectInt other) => m_XMin == other.m_XMin && m_YMin == other.m_YMin && m_Width == other.m_Width && m_Height == other.m_Height;
-    public override bool Equals(object other) => other is RectInt r && Equals(r);
-    public override int GetHashCode() => HashCode.Combine(m_XMin, m_YMin, m_Width, m_Height);
-
-    public override string ToString()
-    {
-        return string.Format(CultureInfo.InvariantCulture, "(x:{0}, y:{1}, width:{2}, height:{3})", x, y, width, height);
-    }
 }
 
-public struct Bounds : IEquatable<Bounds>
+public struct Bounds
 {
     private Vector3 m_Center;
     private Vector3 m_Extents;
@@ -219,20 +159,12 @@ public struct Bounds : IEquatable<Bounds>
 
     public void Encapsulate(Vector3 point) => SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
 
-    public void Encapsulate(Bounds bounds)
-    {
-        Encapsulate(bounds.center - bounds.extents);
-        Encapsulate(bounds.center + bounds.extents);
-    }
-
     /// <summary>Grows the size (not the extents) by amount on every axis.</summary>
     public void Expand(float amount)
     {
         amount *= 0.5f;
         extents += new Vector3(amount, amount, amount);
     }
-
-    public void Expand(Vector3 amount) => extents += amount * 0.5f;
 
     /// <summary>Inclusive of the faces.</summary>
     public bool Contains(Vector3 point)
@@ -241,42 +173,6 @@ public struct Bounds : IEquatable<Bounds>
         Vector3 hi = max;
         return point.x >= lo.x && point.x <= hi.x && point.y >= lo.y && point.y <= hi.y && point.z >= lo.z && point.z <= hi.z;
     }
-
-    public bool Intersects(Bounds bounds)
-    {
-        return min.x <= bounds.max.x && max.x >= bounds.min.x
-            && min.y <= bounds.max.y && max.y >= bounds.min.y
-            && min.z <= bounds.max.z && max.z >= bounds.min.z;
-    }
-
-    /// <summary>Nearest point of the box; a point inside is returned unchanged.</summary>
-    public Vector3 ClosestPoint(Vector3 point)
-    {
-        Vector3 lo = min;
-        Vector3 hi = max;
-        return new Vector3(
-            point.x < lo.x ? lo.x : point.x > hi.x ? hi.x : point.x,
-            point.y < lo.y ? lo.y : point.y > hi.y ? hi.y : point.y,
-            point.z < lo.z ? lo.z : point.z > hi.z ? hi.z : point.z);
-    }
-
-    /// <summary>Squared distance from the point to the box; 0 inside.</summary>
-    public float SqrDistance(Vector3 point)
-    {
-        float sqr = 0f;
-        for (int i = 0; i < 3; i++)
-        {
-            float offset = point[i] - m_Center[i];
-            float ext = m_Extents[i];
-            if (offset < -ext)
-                sqr += (offset + ext) * (offset + ext);
-            else if (offset > ext)
-                sqr += (offset - ext) * (offset - ext);
-        }
-        return sqr;
-    }
-
-    public bool IntersectRay(Ray ray) => IntersectRay(ray, out _);
 
     /// <summary>Slab test. distance is how far along the ray the box is entered, 0 when the origin is inside.</summary>
     public bool IntersectRay(Ray ray, out float distance)
@@ -314,13 +210,6 @@ public struct Bounds : IEquatable<Bounds>
         return true;
     }
 
-    public static bool operator ==(Bounds lhs, Bounds rhs) => lhs.center == rhs.center && lhs.extents == rhs.extents;
-    public static bool operator !=(Bounds lhs, Bounds rhs) => !(lhs == rhs);
-
-    public bool Equals(Bounds other) => center.Equals(other.center) && extents.Equals(other.extents);
-    public override bool Equals(object other) => other is Bounds b && Equals(b);
-    public override int GetHashCode() => center.GetHashCode() ^ (extents.GetHashCode() << 2);
-
     public override string ToString() => string.Format(CultureInfo.InvariantCulture, "Center: {0}, Extents: {1}", m_Center, m_Extents);
 }
 
@@ -340,7 +229,4 @@ public struct Ray
     /// <summary>Always unit length (or zero); the setter normalises.</summary>
     public Vector3 direction { get => m_Direction; set => m_Direction = value.normalized; }
 
-    public Vector3 GetPoint(float distance) => m_Origin + m_Direction * distance;
-
-    public override string ToString() => string.Format(CultureInfo.InvariantCulture, "Origin: {0}, Dir: {1}", m_Origin, m_Direction);
 }

@@ -80,10 +80,6 @@ namespace UnityEngine
         public void SetFloat(string prop, float f) => floats[prop] = f;
 
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
-
-        public Texture mainTexture => GetTexture("_BaseColorMap") ?? GetTexture("_MainTex");
     }
 
     /// <summary>

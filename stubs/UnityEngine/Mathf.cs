@@ -1,7 +1,6 @@
 /* Stand-in for the engine's float maths helpers (UnityEngine.Mathf) and its random number source
  * (UnityEngine.Random), written from the engine's documented behaviour: Sign(0) is 1, rounding is
- * to even like System.Math.Round, Lerp clamps t, integer Random.Range excludes its upper bound and
- * float Random.Range includes it. */
+ * to even like System.Math.Round, and integer Random.Range excludes its upper bound. */
 using System;
 
 namespace UnityEngine;
@@ -9,8 +8,6 @@ namespace UnityEngine;
 public static class Mathf
 {
     public const float PI = (float)Math.PI;
-    public const float Infinity = float.PositiveInfinity;
-    public const float NegativeInfinity = float.NegativeInfinity;
     public const float Deg2Rad = PI * 2f / 360f;
     public const float Rad2Deg = 1f / Deg2Rad;
 
@@ -20,75 +17,16 @@ public static class Mathf
     public static float Sin(float f) => (float)Math.Sin(f);
     public static float Cos(float f) => (float)Math.Cos(f);
     public static float Tan(float f) => (float)Math.Tan(f);
-    public static float Asin(float f) => (float)Math.Asin(f);
-    public static float Acos(float f) => (float)Math.Acos(f);
-    public static float Atan(float f) => (float)Math.Atan(f);
     public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
     public static float Sqrt(float f) => (float)Math.Sqrt(f);
     public static float Pow(float f, float p) => (float)Math.Pow(f, p);
-    public static float Exp(float power) => (float)Math.Exp(power);
-    public static float Log(float f) => (float)Math.Log(f);
-    public static float Log(float f, float p) => (float)Math.Log(f, p);
 
     public static float Abs(float f) => Math.Abs(f);
-    public static int Abs(int value) => Math.Abs(value);
 
     public static float Min(float a, float b) => a < b ? a : b;
     public static int Min(int a, int b) => a < b ? a : b;
     public static float Max(float a, float b) => a > b ? a : b;
     public static int Max(int a, int b) => a > b ? a : b;
-
-    public static float Min(params float[] values)
-    {
-        if (values.Length == 0)
-            return 0f;
-        float m = values[0];
-        for (int i = 1; i < values.Length; i++)
-        {
-            if (values[i] < m)
-                m = values[i];
-        }
-        return m;
-    }
-
-    public static int Min(params int[] values)
-    {
-        if (values.Length == 0)
-            return 0;
-        int m = values[0];
-        for (int i = 1; i < values.Length; i++)
-        {
-            if (values[i] < m)
-                m = values[i];
-        }
-        return m;
-    }
-
-    public static float Max(params float[] values)
-    {
-        if (values.Length == 0)
-            return 0f;
-        float m = values[0];
-        for (int i = 1; i < values.Length; i++)
-        {
-            if (values[i] > m)
-                m = values[i];
-        }
-        return m;
-    }
-
-    public static int Max(params int[] values)
-    {
-        if (values.Length == 0)
-            return 0;
-        int m = values[0];
-        for (int i = 1; i < values.Length; i++)
-        {
-            if (values[i] > m)
-                m = values[i];
-        }
-        return m;
-    }
 
     public static float Clamp(float value, float min, float max)
     {
@@ -121,7 +59,6 @@ public static class Mathf
     public static float Sign(float f) => f >= 0f ? 1f : -1f;
 
     public static float Floor(float f) => (float)Math.Floor(f);
-    public static float Ceil(float f) => (float)Math.Ceiling(f);
     public static float Round(float f) => (float)Math.Round(f);
     public static int FloorToInt(float f) => (int)Math.Floor(f);
     public static int CeilToInt(float f) => (int)Math.Ceiling(f);
@@ -130,15 +67,6 @@ public static class Mathf
     public static int RoundToInt(float f) => (int)Math.Round(f);
 
     public static float Repeat(float t, float length) => Clamp(t - Floor(t / length) * length, 0f, length);
-
-    public static float PingPong(float t, float length)
-    {
-        t = Repeat(t, length * 2f);
-        return length - Abs(t - length);
-    }
-
-    public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-    public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
 
     public static float InverseLerp(float a, float b, float value) => a != b ? Clamp01((value - a) / (b - a)) : 0f;
 
@@ -158,33 +86,11 @@ public static class Mathf
 
     /// <summary>Equal within a millionth of the larger magnitude (or 8 * Epsilon near zero).</summary>
     public static bool Approximately(float a, float b) => Abs(b - a) < Max(0.000001f * Max(Abs(a), Abs(b)), Epsilon * 8f);
-
-    /// <summary>Shortest signed difference target - current in degrees, in -180..180.</summary>
-    public static float DeltaAngle(float current, float target)
-    {
-        float delta = Repeat(target - current, 360f);
-        if (delta > 180f)
-            delta -= 360f;
-        return delta;
-    }
-
-    public static float LerpAngle(float a, float b, float t)
-    {
-        float delta = Repeat(b - a, 360f);
-        if (delta > 180f)
-            delta -= 360f;
-        return a + delta * Clamp01(t);
-    }
 }
 
 public static class Random
 {
     private static System.Random rng = new System.Random();
-
-    public static void InitState(int seed) => rng = new System.Random(seed);
-
-    /// <summary>Uniform in 0..1 with both ends included (23 random bits over 2^23 - 1).</summary>
-    public static float value => rng.Next(0x800000) / 8388607f;
 
     /// <summary>min inclusive, max exclusive; returns min when they are equal and counts down from min when max &lt; min.</summary>
     public static int Range(int minInclusive, int maxExclusive)
@@ -194,12 +100,5 @@ public static class Random
         if (minInclusive > maxExclusive)
             return (int)(minInclusive - rng.NextInt64((long)minInclusive - maxExclusive));
         return minInclusive;
-    }
-
-    /// <summary>Both ends inclusive.</summary>
-    public static float Range(float minInclusive, float maxInclusive)
-    {
-        float t = value;
-        return minInclusive * t + (1f - t) * maxInclusive;
     }
 }

@@ -3,11 +3,10 @@
  * column vectors (M * v); Perspective builds the OpenGL-style projection the engine produces; the
  * inverse of a singular matrix is the zero matrix. */
 using System;
-using System.Globalization;
 
 namespace UnityEngine;
 
-public struct Matrix4x4 : IEquatable<Matrix4x4>
+public struct Matrix4x4
 {
     public float m00;
     public float m10;
@@ -28,14 +27,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>
     public float m13;
     public float m23;
     public float m33;
-
-    public Matrix4x4(Vector4 column0, Vector4 column1, Vector4 column2, Vector4 column3)
-    {
-        m00 = column0.x; m01 = column1.x; m02 = column2.x; m03 = column3.x;
-        m10 = column0.y; m11 = column1.y; m12 = column2.y; m13 = column3.y;
-        m20 = column0.z; m21 = column1.z; m22 = column2.z; m23 = column3.z;
-        m30 = column0.w; m31 = column1.w; m32 = column2.w; m33 = column3.w;
-    }
 
     public float this[int row, int column]
     {
@@ -111,30 +102,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>
 
     public Vector4 GetColumn(int index) => new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]);
 
-    public Vector4 GetRow(int index) => new Vector4(this[index, 0], this[index, 1], this[index, 2], this[index, 3]);
-
-    public void SetColumn(int index, Vector4 column)
-    {
-        this[0, index] = column.x;
-        this[1, index] = column.y;
-        this[2, index] = column.z;
-        this[3, index] = column.w;
-    }
-
-    public Matrix4x4 transpose
-    {
-        get
-        {
-            Matrix4x4 t = new Matrix4x4();
-            for (int r = 0; r < 4; r++)
-            {
-                for (int c = 0; c < 4; c++)
-                    t[r, c] = this[c, r];
-            }
-            return t;
-        }
-    }
-
     public Matrix4x4 inverse => Inverse(this);
 
     public static Matrix4x4 Inverse(Matrix4x4 m)
@@ -197,18 +164,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>
         return m;
     }
 
-    public static Matrix4x4 Scale(Vector3 vector)
-    {
-        Matrix4x4 m = new Matrix4x4();
-        m.m00 = vector.x;
-        m.m11 = vector.y;
-        m.m22 = vector.z;
-        m.m33 = 1f;
-        return m;
-    }
-
-    public static Matrix4x4 Rotate(Quaternion q) => TRS(Vector3.zero, q, Vector3.one);
-
     /// <summary>Translation * Rotation * Scale: scales first, then rotates, then moves.</summary>
     public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
     {
@@ -256,16 +211,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>
         return m;
     }
 
-    /// <summary>Transforms a position, including the perspective divide by w.</summary>
-    public Vector3 MultiplyPoint(Vector3 point)
-    {
-        float x = m00 * point.x + m01 * point.y + m02 * point.z + m03;
-        float y = m10 * point.x + m11 * point.y + m12 * point.z + m13;
-        float z = m20 * point.x + m21 * point.y + m22 * point.z + m23;
-        float w = 1f / (m30 * point.x + m31 * point.y + m32 * point.z + m33);
-        return new Vector3(x * w, y * w, z * w);
-    }
-
     /// <summary>Transforms a position by the affine part only (no projection row).</summary>
     public Vector3 MultiplyPoint3x4(Vector3 point)
     {
@@ -273,15 +218,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>
             m00 * point.x + m01 * point.y + m02 * point.z + m03,
             m10 * point.x + m11 * point.y + m12 * point.z + m13,
             m20 * point.x + m21 * point.y + m22 * point.z + m23);
-    }
-
-    /// <summary>Transforms a direction: no translation.</summary>
-    public Vector3 MultiplyVector(Vector3 vector)
-    {
-        return new Vector3(
-            m00 * vector.x + m01 * vector.y + m02 * vector.z,
-            m10 * vector.x + m11 * vector.y + m12 * vector.z,
-            m20 * vector.x + m21 * vector.y + m22 * vector.z);
     }
 
     public static Matrix4x4 operator *(Matrix4x4 lhs, Matrix4x4 rhs)
@@ -305,35 +241,5 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>
             lhs.m10 * vector.x + lhs.m11 * vector.y + lhs.m12 * vector.z + lhs.m13 * vector.w,
             lhs.m20 * vector.x + lhs.m21 * vector.y + lhs.m22 * vector.z + lhs.m23 * vector.w,
             lhs.m30 * vector.x + lhs.m31 * vector.y + lhs.m32 * vector.z + lhs.m33 * vector.w);
-    }
-
-    // Column by column with Vector4's approximate ==, as the engine does.
-    public static bool operator ==(Matrix4x4 lhs, Matrix4x4 rhs)
-    {
-        return lhs.GetColumn(0) == rhs.GetColumn(0) && lhs.GetColumn(1) == rhs.GetColumn(1)
-            && lhs.GetColumn(2) == rhs.GetColumn(2) && lhs.GetColumn(3) == rhs.GetColumn(3);
-    }
-
-    public static bool operator !=(Matrix4x4 lhs, Matrix4x4 rhs) => !(lhs == rhs);
-
-    public bool Equals(Matrix4x4 other)
-    {
-        return GetColumn(0).Equals(other.GetColumn(0)) && GetColumn(1).Equals(other.GetColumn(1))
-            && GetColumn(2).Equals(other.GetColumn(2)) && GetColumn(3).Equals(other.GetColumn(3));
-    }
-
-    public override bool Equals(object other) => other is Matrix4x4 m && Equals(m);
-
-    public override int GetHashCode()
-    {
-        return GetColumn(0).GetHashCode() ^ (GetColumn(1).GetHashCode() << 2)
-            ^ (GetColumn(2).GetHashCode() >> 2) ^ (GetColumn(3).GetHashCode() >> 1);
-    }
-
-    public override string ToString()
-    {
-        return string.Format(CultureInfo.InvariantCulture,
-            "{0:F5}\t{1:F5}\t{2:F5}\t{3:F5}\n{4:F5}\t{5:F5}\t{6:F5}\t{7:F5}\n{8:F5}\t{9:F5}\t{10:F5}\t{11:F5}\n{12:F5}\t{13:F5}\t{14:F5}\t{15:F5}\n",
-            m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33);
     }
 }

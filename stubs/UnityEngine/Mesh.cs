@@ -1,5 +1,5 @@
 /*
- * Stand-in for the engine's Mesh and BoneWeight: vertex, normal, UV, triangle, bind pose and bone
+ * Stand-in for the engine's Mesh and BoneWeight: vertex, UV, triangle, bind pose and bone
  * weight arrays. As in the engine, the array getters hand out copies, and a mesh whose data was
  * uploaded as no longer readable gives empty arrays to scripts while the engine side (skinning,
  * baking) still uses the data.
@@ -18,7 +18,6 @@ namespace UnityEngine
     public sealed class Mesh : Object
     {
         internal Vector3[] verts = Array.Empty<Vector3>();
-        internal Vector3[] norms = Array.Empty<Vector3>();
         internal Vector2[] uvs = Array.Empty<Vector2>();
         internal int[] tris = Array.Empty<int>();
         internal Matrix4x4[] binds = Array.Empty<Matrix4x4>();
@@ -27,12 +26,10 @@ namespace UnityEngine
         public bool isReadable { get; private set; } = true;
         public int vertexCount => verts.Length;
         public int subMeshCount => 1;
-        public Bounds bounds { get; set; }
 
         private T[] Out<T>(T[] a) => isReadable ? (T[])a.Clone() : Array.Empty<T>();
 
         public Vector3[] vertices { get => Out(verts); set => verts = (Vector3[])value.Clone(); }
-        public Vector3[] normals { get => Out(norms); set => norms = (Vector3[])value.Clone(); }
         public Vector2[] uv { get => Out(uvs); set => uvs = (Vector2[])value.Clone(); }
         public int[] triangles { get => Out(tris); set => tris = (int[])value.Clone(); }
         public Matrix4x4[] bindposes { get => Out(binds); set => binds = (Matrix4x4[])value.Clone(); }
@@ -45,40 +42,6 @@ namespace UnityEngine
         }
 
         public void MarkDynamic() { }
-
-        public void Clear()
-        {
-            verts = Array.Empty<Vector3>();
-            norms = Array.Empty<Vector3>();
-            uvs = Array.Empty<Vector2>();
-            tris = Array.Empty<int>();
-        }
-
-        public void RecalculateBounds()
-        {
-            if (verts.Length == 0)
-            {
-                bounds = default;
-                return;
-            }
-            var b = new Bounds(verts[0], Vector3.zero);
-            foreach (Vector3 v in verts) b.Encapsulate(v);
-            bounds = b;
-        }
-
-        public void RecalculateNormals()
-        {
-            var n = new Vector3[verts.Length];
-            for (int i = 0; i + 2 < tris.Length; i += 3)
-            {
-                Vector3 f = Vector3.Cross(verts[tris[i + 1]] - verts[tris[i]], verts[tris[i + 2]] - verts[tris[i]]);
-                n[tris[i]] += f;
-                n[tris[i + 1]] += f;
-                n[tris[i + 2]] += f;
-            }
-            for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
-            norms = n;
-        }
 
         /// <summary>
         /// With markNoLongerReadable the CPU copy is released for scripts, as the engine does.

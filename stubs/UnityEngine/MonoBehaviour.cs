@@ -136,11 +136,6 @@ namespace UnityEngine
             return c;
         }
 
-        public void StopCoroutine(Coroutine c)
-        {
-            if (c != null) c.done = true;
-        }
-
         public void StopAllCoroutines()
         {
             foreach (Coroutine c in coroutines) c.done = true;

@@ -1,8 +1,8 @@
 /*
  * Stand-in for the engine's base object (UnityEngine.Object) and the world that holds every live
- * object. As in the engine, a destroyed object compares equal to null and converts to false, and
- * destroying a GameObject destroys its children and components, calling OnDestroy on each
- * behaviour. Destruction happens at once rather than at the end of the frame.
+ * object. As in the engine, a destroyed object compares equal to null, and destroying a
+ * GameObject destroys its children and components, calling OnDestroy on each behaviour.
+ * Destruction happens at once rather than at the end of the frame.
  */
 using System;
 using System.Collections.Generic;
@@ -60,8 +60,6 @@ namespace UnityEngine
 
         public static bool operator !=(Object a, Object b) => !(a == b);
 
-        public static implicit operator bool(Object o) => !(o is null) && !o.destroyed;
-
         public override bool Equals(object other) => other is Object o ? this == o : other is null && destroyed;
 
         public override int GetHashCode() => GetInstanceID();
@@ -71,8 +69,6 @@ namespace UnityEngine
             if (obj is null || obj.destroyed) return;
             obj.DestroyNow();
         }
-
-        public static void DestroyImmediate(Object obj) => Destroy(obj);
 
         public static void DontDestroyOnLoad(Object target)
         {
@@ -89,8 +85,6 @@ namespace UnityEngine
         }
 
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>(false).FirstOrDefault();
-
-        public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
 
         /// <summary>
         /// Scene objects only: components of GameObjects, skipping inactive ones unless asked.

@@ -40,8 +40,6 @@ namespace UnityEngine
 
     public struct RaycastHit
     {
-        public Vector3 point { get; set; }
-        public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; set; }
         public Transform transform => collider != null ? collider.transform : null;
@@ -49,17 +47,11 @@ namespace UnityEngine
 
     public static class Physics
     {
-        public const int DefaultRaycastLayers = -5;
-        public const int AllLayers = -1;
-
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             hitInfo = Cast(ray, 0f, maxDistance, layerMask, queryTriggerInteraction).OrderBy(h => h.distance).FirstOrDefault();
             return hitInfo.collider != null;
         }
-
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask) =>
-            Raycast(ray, out hitInfo, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
 
         public static RaycastHit[] RaycastAll(Ray ray, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
             Cast(ray, 0f, maxDistance, layerMask, queryTriggerInteraction).ToArray();
@@ -83,21 +75,8 @@ namespace UnityEngine
                 Bounds b = c.bounds;
                 b.Expand(radius * 2f);
                 if (b.Contains(ray.origin) || !b.IntersectRay(ray, out float d) || d > maxDistance) continue;
-                Vector3 p = ray.GetPoint(d);
-                yield return new RaycastHit { point = p, normal = FaceNormal(b, p), distance = d, collider = c };
+                yield return new RaycastHit { distance = d, collider = c };
             }
-        }
-
-        /// <summary>
-        /// The outward normal of the box face nearest to a point on its surface.
-        /// </summary>
-        private static Vector3 FaceNormal(Bounds b, Vector3 p)
-        {
-            Vector3 local = p - b.center, e = b.extents;
-            float dx = Math.Abs(Math.Abs(local.x) - e.x), dy = Math.Abs(Math.Abs(local.y) - e.y), dz = Math.Abs(Math.Abs(local.z) - e.z);
-            if (dx <= dy && dx <= dz) return new Vector3(Math.Sign(local.x), 0f, 0f);
-            if (dy <= dz) return new Vector3(0f, Math.Sign(local.y), 0f);
-            return new Vector3(0f, 0f, Math.Sign(local.z));
         }
     }
 
@@ -113,11 +92,6 @@ namespace UnityEngine
             "RoomLight", "Anomaly", "LineOfSight", "Enemies", "PlayerRagdoll", "MapHazards", "ScanNode", "EnemiesNotRendered",
             "MiscLevelGeometry", "Terrain", "PlaceableShipObjects", "PlaceableShipObject", "Railing", "DecalStickableSurface", "Vehicle", "CompanyCruiser"
         };
-
-        public int value { get; set; }
-
-        public static implicit operator int(LayerMask mask) => mask.value;
-        public static implicit operator LayerMask(int v) => new LayerMask { value = v };
 
         public static string LayerToName(int layer) => layer >= 0 && layer < Names.Length ? Names[layer] : "";
 

@@ -1,16 +1,13 @@
 /* Stand-in for the engine's rotation type (UnityEngine.Quaternion), written from the engine's
  * documented behaviour: Euler angles are applied around Z, then X, then Y (q = qY * qX * qZ),
- * eulerAngles returns that order back in degrees within 0..360, LookRotation builds a left-handed
- * basis with +z along forward, and == compares by dot product like the engine. */
+ * eulerAngles returns that order back in degrees within 0..360, and LookRotation builds a
+ * left-handed basis with +z along forward. */
 using System;
-using System.Globalization;
 
 namespace UnityEngine;
 
-public struct Quaternion : IEquatable<Quaternion>
+public struct Quaternion
 {
-    public const float kEpsilon = 0.000001f;
-
     public float x;
     public float y;
     public float z;
@@ -22,32 +19,6 @@ public struct Quaternion : IEquatable<Quaternion>
         this.y = y;
         this.z = z;
         this.w = w;
-    }
-
-    public float this[int index]
-    {
-        get
-        {
-            switch (index)
-            {
-                case 0: return x;
-                case 1: return y;
-                case 2: return z;
-                case 3: return w;
-                default: throw new IndexOutOfRangeException("Invalid Quaternion index!");
-            }
-        }
-        set
-        {
-            switch (index)
-            {
-                case 0: x = value; break;
-                case 1: y = value; break;
-                case 2: z = value; break;
-                case 3: w = value; break;
-                default: throw new IndexOutOfRangeException("Invalid Quaternion index!");
-            }
-        }
     }
 
     public static Quaternion identity => new Quaternion(0f, 0f, 0f, 1f);
@@ -115,18 +86,6 @@ public struct Quaternion : IEquatable<Quaternion>
         }
         return euler;
     }
-
-    public static Quaternion AngleAxis(float angle, Vector3 axis)
-    {
-        float mag = axis.magnitude;
-        if (mag <= 0.000001f)
-            return identity;
-        float half = angle * Mathf.Deg2Rad * 0.5f;
-        float s = (float)Math.Sin(half) / mag;
-        return new Quaternion(axis.x * s, axis.y * s, axis.z * s, (float)Math.Cos(half));
-    }
-
-    public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
 
     /// <summary>
     /// Rotation whose +z points along forward and whose +y lies in the plane of forward and upwards.
@@ -206,10 +165,6 @@ public struct Quaternion : IEquatable<Quaternion>
         return new Quaternion(q.x / mag, q.y / mag, q.z / mag, q.w / mag);
     }
 
-    public void Normalize() => this = Normalize(this);
-
-    public Quaternion normalized => Normalize(this);
-
     public static Quaternion operator *(Quaternion lhs, Quaternion rhs)
     {
         return new Quaternion(
@@ -238,14 +193,4 @@ public struct Quaternion : IEquatable<Quaternion>
             (xy + wz) * point.x + (1f - (xx + zz)) * point.y + (yz - wx) * point.z,
             (xz - wy) * point.x + (yz + wx) * point.y + (1f - (xx + yy)) * point.z);
     }
-
-    // q and -q are the same rotation but, as in the engine, compare unequal.
-    public static bool operator ==(Quaternion lhs, Quaternion rhs) => Dot(lhs, rhs) > 1f - kEpsilon;
-    public static bool operator !=(Quaternion lhs, Quaternion rhs) => !(lhs == rhs);
-
-    public bool Equals(Quaternion other) => x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z) && w.Equals(other.w);
-    public override bool Equals(object other) => other is Quaternion q && Equals(q);
-    public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2) ^ (w.GetHashCode() >> 1);
-
-    public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F5}, {1:F5}, {2:F5}, {3:F5})", x, y, z, w);
 }

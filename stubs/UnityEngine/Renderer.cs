@@ -40,8 +40,6 @@ namespace UnityEngine
             }
         }
 
-        public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
-
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
 
         /// <summary>
@@ -111,8 +109,6 @@ namespace UnityEngine
             return world;
         }
 
-        public void BakeMesh(Mesh mesh) => BakeMesh(mesh, false);
-
         /// <summary>
         /// Writes the posed mesh into mesh, in the renderer's space: with useScale false the
         /// renderer's scale is left out.
@@ -127,20 +123,12 @@ namespace UnityEngine
             mesh.verts = local;
             mesh.uvs = (Vector2[])sharedMesh.uvs.Clone();
             mesh.tris = (int[])sharedMesh.tris.Clone();
-            mesh.norms = (Vector3[])sharedMesh.norms.Clone();
-            mesh.RecalculateBounds();
         }
     }
 
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-
-        public Mesh mesh
-        {
-            get => sharedMesh;
-            set => sharedMesh = value;
-        }
     }
 
     public class LODGroup : Component
@@ -148,11 +136,9 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
 
         /// <summary>
-        /// The level last forced, -1 when the group picks its own (readable by the host).
+        /// Levels of detail are the renderer's business; nothing is drawn here.
         /// </summary>
-        public int forcedLevel { get; private set; } = -1;
-
-        public void ForceLOD(int index) => forcedLevel = index;
+        public void ForceLOD(int index) { }
     }
 
     public class Animator : Behaviour

@@ -87,12 +87,6 @@ namespace UnityEngine
 
         public void Apply(bool updateMipmaps) { }
 
-        public bool Reinitialize(int width, int height)
-        {
-            Allocate(width, height);
-            return true;
-        }
-
         /// <summary>
         /// Copies a rectangle of the active render texture, or of the (black) screen when none is
         /// active, to destX, destY.
