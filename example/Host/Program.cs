@@ -122,7 +122,8 @@ public static class Program
                 case "scroll": mouse.Scroll(float.Parse(arg, CultureInfo.InvariantCulture)); Frame(); break;
                 case "wait": for (int i = int.Parse(arg, CultureInfo.InvariantCulture); i > 0; i--) Frame(); break;
                 case "type":
-                    foreach (char c in arg) kb.Type(c);
+                    // The rest of the line as typed, spaces included.
+                    foreach (char c in line.Substring(Math.Min(5, line.Length))) kb.Type(c);
                     Frame();
                     break;
                 case "mouse":

@@ -27,6 +27,7 @@ namespace BepInEx.Bootstrap
         {
             BepInPlugin metadata = typeof(T).GetCustomAttribute<BepInPlugin>();
             PluginInfos[metadata.GUID] = new PluginInfo();
+            Console.WriteLine($"[Info: BepInEx] Loading [{metadata.Name} {metadata.Version}]");
             return new GameObject(metadata.Name).AddComponent<T>();
         }
 
