@@ -16,15 +16,9 @@ namespace UnityEngine
     public static class Engine
     {
         /// <summary>
-        /// Script exceptions caught and printed by the loop since the process started.
+        /// The engine prints a script's exception and carries on.
         /// </summary>
-        public static int ExceptionCount { get; private set; }
-
-        internal static void LogException(Exception e)
-        {
-            ExceptionCount++;
-            Console.WriteLine("[Error: Unity] " + e);
-        }
+        internal static void LogException(Exception e) => Console.WriteLine("[Error: Unity] " + e);
 
         public static void RunFrame()
         {
