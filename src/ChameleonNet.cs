@@ -443,7 +443,7 @@ namespace MechaChameleon
         /// <summary>
         /// Puts the local suit on the wire to everyone who should hold it.
         /// Returns false when there is nowhere to send it yet, which happens
-        /// on a client before its hello has gone out. The caller asks again
+        /// on a client before the host has answered its hello. The caller asks again
         /// every frame until it gets true.
         /// </summary>
         private static bool BroadcastLocal(NetworkManager nm)
@@ -463,7 +463,7 @@ namespace MechaChameleon
                 }
                 return true;
             }
-            else if (saidHello && nm.IsConnectedClient)
+            else if (moddedClients.Contains(NetworkManager.ServerClientId) && nm.IsConnectedClient)
             {
                 // A client's only destination is the host, which relays the suit to everyone else.
                 Enqueue(NetworkManager.ServerClientId, nm.LocalClientId, localBlob);

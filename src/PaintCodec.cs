@@ -150,8 +150,7 @@ namespace MechaChameleon
         public static void ExpandInto(byte[] planes, int size, Color32[] albedoPx, Color32[] maskPx, Color32[] baseMaskPx)
         {
             int area = size * size;
-            // RemotePaint keeps the base across a change of the sender's size; baked at another
-            // size it does not line up texel for texel, so it counts as absent.
+            // A base baked at another size does not line up texel for texel, so it counts as absent.
             bool useBase = baseMaskPx != null && baseMaskPx.Length == area;
             for (int i = 0; i < area; i++)
             {

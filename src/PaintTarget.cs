@@ -314,7 +314,7 @@ namespace MechaChameleon
             foreach (Renderer r in viewModelRenderers) CollectSlots(r);
             // Fallback for when every renderer was filtered out: slot 0 of the body renderer is
             // still painted.
-            if (slots.Count == 0) slots.Add(new MatSlot { Renderer = smr, Index = 0 });
+            if (slots.Count == 0) slots.Add(new MatSlot { Renderer = smr, Index = 0, Original = originalMat });
             // Order matters: BuildMaterial binds the textures that BuildLayers creates,
             // ApplyMaterial needs that material, and the bake mesh must exist before geometry is
             // refreshed.
@@ -518,7 +518,7 @@ namespace MechaChameleon
                 if (!IsSuitMaterial(r.sharedMaterials[i])) continue;
                 bool dup = false;
                 foreach (MatSlot s in slots) if (s.Renderer == r && s.Index == i) { dup = true; break; }
-                if (!dup) slots.Add(new MatSlot { Renderer = r, Index = i });
+                if (!dup) slots.Add(new MatSlot { Renderer = r, Index = i, Original = r.sharedMaterials[i] });
             }
         }
 
@@ -1155,9 +1155,16 @@ namespace MechaChameleon
 
         public void HideCosmetics()
         {
-            // Only disables the renderers; RestoreCosmetics later puts back the saved state.
+            // Disables the renderers, saving their state first as ShowCosmetics does, so
+            // RestoreCosmetics later puts it back.
             foreach (Renderer r in cosmeticRenderers)
-                if (r != null) r.enabled = false;
+                if (r != null)
+                {
+                    if (!savedCosmetics.ContainsKey(r))
+                        savedCosmetics[r] = new CosmeticState { Enabled = r.enabled, Active = r.gameObject.activeSelf,
+                                                                ForceOff = r.forceRenderingOff, Shadows = r.shadowCastingMode };
+                    r.enabled = false;
+                }
         }
 
         public bool RaycastSurface(Ray ray, out PaintHit hit)
@@ -1791,9 +1798,9 @@ namespace MechaChameleon
             {
                 if (dirtyAlbedo) { Albedo.SetPixels32(albedoPx); Albedo.Apply(false); }
                 if (dirtyMask)   { Mask.SetPixels32(maskPx); Mask.Apply(false); }
-                // A full SetPixels32 upload keeps the texture's CPU copy in step, so a later save
-                // needs no extra sync.
-                cpuTextureStale = false;
+                // A full SetPixels32 upload of both maps keeps the textures' CPU copies in step, so
+                // a later save needs no extra sync; one map alone leaves the other stale.
+                if (dirtyAlbedo && dirtyMask) cpuTextureStale = false;
             }
 
             msUpload += (clock.ElapsedTicks - t0) * 1000.0 / Stopwatch.Frequency;
@@ -2231,6 +2238,9 @@ namespace MechaChameleon
         public void SetThirdPerson(bool on, Camera cam)
         {
             if (smr == null) return;
+            // A second entry without an exit first puts back what the first one changed, so
+            // nothing it hid or saved is lost.
+            if (on && thirdPerson) SetThirdPerson(false, paintCam);
             thirdPerson = on;
 
             if (on)
@@ -2788,6 +2798,13 @@ namespace MechaChameleon
         {
             if (cam == null) return;
             RefreshGeometry();
+            // The manual path never bakes, so the mesh to draw is baked here and its space
+            // resolved once.
+            if (skinManually && bakedMesh != null)
+            {
+                smr.BakeMesh(bakedMesh, false);
+                if (bakeSpace < 0) { bakedMesh.GetVertices(bakedVerts); ResolveBakeSpace(); }
+            }
             if (bakedMesh == null || bakedMesh.vertexCount == 0) return;
 
             // The matrix is the one the fallback bake resolved, which puts bakedMesh's vertices
@@ -2985,10 +3002,20 @@ namespace MechaChameleon
             try
             {
                 // Order: camera hooks off, then pose and third-person state restored while smr
-                // still exists, then the created assets destroyed; smr is cleared only at the end.
+                // still exists, then the slots' materials put back and the created assets
+                // destroyed; smr is cleared only at the end.
                 SetPerCameraVisibility(false);
                 if (tPose) SetTPose(false);
                 if (thirdPerson) SetThirdPerson(false, paintCam);
+                // Slots still wearing a material made here get their own back before it is destroyed.
+                foreach (MatSlot s in slots)
+                {
+                    if (s.Renderer == null) continue;
+                    Material[] mats = s.Renderer.sharedMaterials;
+                    if (s.Index >= mats.Length || (mats[s.Index] != paintMat && mats[s.Index] != flatMat)) continue;
+                    mats[s.Index] = s.Original;
+                    s.Renderer.sharedMaterials = mats;
+                }
                 if (bakedMesh != null) UnityEngine.Object.Destroy(bakedMesh);
                 if (staging != null) UnityEngine.Object.Destroy(staging);
                 if (Albedo != null) UnityEngine.Object.Destroy(Albedo);
@@ -3002,12 +3029,14 @@ namespace MechaChameleon
         }
 
         /// <summary>
-        /// One painted material slot: a renderer and an index into its shared materials.
+        /// One painted material slot: a renderer, an index into its shared materials and the
+        /// material it wore before.
         /// </summary>
         private struct MatSlot
         {
             public Renderer Renderer;
             public int Index;
+            public Material Original;
         }
     }
 }

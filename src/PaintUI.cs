@@ -1953,8 +1953,9 @@ namespace MechaChameleon
                 svTexHue = Hue;
             }
 
-            Color c = Tint;
-            // The ramp textures are rebuilt only when the resulting colour changes.
+            // The ramp textures are rebuilt only when hue, saturation or value changes; the colour
+            // alone stays black at zero value whatever the hue.
+            Color c = new Color(Hue, Sat, Val);
             if (barCacheColor != c)
             {
                 barCacheColor = c;

@@ -245,6 +245,8 @@ namespace MechaChameleon
             if (albedo == null || size != planeSize)
             {
                 DestroyTextures();
+                // The base mask was baked at the old size, so it is baked again below.
+                baseMaskPx = null;
                 size = planeSize;
                 // The albedo is created as sRGB and the mask as linear. For example, a planeSize
                 // of 512 gives two 512×512 RGBA32 textures and 262144-entry pixel buffers.
@@ -264,8 +266,8 @@ namespace MechaChameleon
                 maskPx = new Color32[size * size];
             }
 
-            // Baked once per bind, after size is set, so it has the same length as the pixel
-            // buffers; it may stay null.
+            // Baked once per bind and size, after size is set, so it has the same length as the
+            // pixel buffers; it may stay null.
             if (baseMaskPx == null) baseMaskPx = BakeBaseMask();
 
             // Fills albedoPx and maskPx from the planes, passing baseMaskPx as it stands, even

@@ -44,13 +44,14 @@ namespace MechaChameleon
             // Set before anything can fail, so a missing or corrupt thumbnail is attempted once
             // rather than on every call, until DropThumb resets it.
             thumbTried = true;
+            Texture2D t = null;
             try
             {
                 if (!File.Exists(ThumbPath)) return;
                 // The 2×2 size is a placeholder that LoadImage replaces with the decoded image's
                 // size; HideAndDontSave keeps the texture out of scene saves and unused-asset
                 // unloading.
-                var t = new Texture2D(2, 2, TextureFormat.RGBA32, false)
+                t = new Texture2D(2, 2, TextureFormat.RGBA32, false)
                 {
                     hideFlags = HideFlags.HideAndDontSave,
                     wrapMode = TextureWrapMode.Clamp,
@@ -64,6 +65,8 @@ namespace MechaChameleon
             catch (Exception e)
             {
                 Plugin.Log.LogWarning($"[Presets] Thumbnail for '{Name}' failed to load: {e.Message}");
+                // A read that throws leaves the new texture unused, so it is destroyed too.
+                if (t != null) UnityEngine.Object.Destroy(t);
             }
         }
 

@@ -232,6 +232,14 @@ namespace MechaChameleon.Tests
             Assert.All(hats, h => Assert.False(h.enabled));
             g.Run("click left");
             Assert.All(hats, h => Assert.True(h.enabled));
+
+            // Opening with cosmetics hidden hides the player's own hat; closing puts it back.
+            Renderer own = g.Player.GetComponentInChildren<MoreCompany.Cosmetics.CosmeticInstance>(true).GetComponent<Renderer>();
+            g.Run("click left", "key F6");
+            g.Open();
+            Assert.False(own.enabled);
+            g.Run("key F6");
+            Assert.True(own.enabled);
         }
 
         [Fact]
@@ -334,6 +342,7 @@ namespace MechaChameleon.Tests
             (slots[0], slots[1]) = (slots[1], slots[0]);
             g.Run("wait 2");
             Assert.Equal("MechaChameleonPaint", other.thisPlayerModel.sharedMaterial.name);
+            Assert.Equal("ScavengerSuit", body.sharedMaterial.name);
         }
     }
 }

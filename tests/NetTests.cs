@@ -121,6 +121,10 @@ namespace MechaChameleon.Tests
             int total = blob.Length;
             Assert.InRange(total, 2 * 8192 + 1, 3 * 8192);
             int last = total - 2 * 8192;
+            // The suit's own mask carries occlusion and detail that the painted mask keeps.
+            var baseMask = new Color32(0, 200, 40, 80);
+            var suitMask = (Texture2D)StartOfRound.Instance.allPlayerScripts[1].thisPlayerModel.sharedMaterial.GetTexture("_MaskMap");
+            suitMask.SetPixels32(Enumerable.Repeat(baseMask, 64 * 64).ToArray());
 
             // A claim over the size limit and an index past the count are dropped unread.
             Chunk(1, 5 * 1024 * 1024, 0, 1, blob, 0, 10);
@@ -147,6 +151,13 @@ namespace MechaChameleon.Tests
             owner.deadBody = corpse;
             Assert.True(g.Until(() => corpseBody.sharedMaterial == worn, 120));
 
+            // A suit sent again at another size still keeps the base mask.
+            byte[] small = PaintCodec.Compress(new byte[32 * 32 * 5], 32);
+            Chunk(5, small.Length, 0, 1, small, 0, small.Length);
+            Assert.True(g.Until(() => g.Log.Contains("Applied Player 1's paint (32px)"), 120));
+            Color32 mask = ((Texture2D)worn.GetTexture("_MaskMap")).GetPixels32()[0];
+            Assert.Equal((baseMask.g, baseMask.b), (mask.g, mask.b));
+
             // A client joining later is sent the host's suit and client 1's from the host's cache.
             NetworkManager late = new GameObject("LateClient").AddComponent<NetworkManager>();
             Assert.True(late.StartClient("127.0.0.1", port));
@@ -168,12 +179,12 @@ namespace MechaChameleon.Tests
             Plugin.NetSync.Value = false;
             g.Run("wait 2");
             Send("MC_Hello", w => w.WriteValueSafe((byte)1));
-            Chunk(5, total, 0, 3, blob, 0, 8192);
-            Chunk(5, total, 1, 3, blob, 8192, 8192);
-            Chunk(5, total, 2, 3, blob, 16384, last);
+            Chunk(6, total, 0, 3, blob, 0, 8192);
+            Chunk(6, total, 1, 3, blob, 8192, 8192);
+            Chunk(6, total, 2, 3, blob, 16384, last);
             g.Run("wait 60");
             Assert.Equal(1, hellos);
-            Assert.Single(g.Log.Split('\n'), l => l.Contains("Applied Player 1's paint"));
+            Assert.Single(g.Log.Split('\n'), l => l.Contains("Applied Player 1's paint (64px)"));
         }
     }
 }
