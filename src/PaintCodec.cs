@@ -144,14 +144,13 @@ namespace MechaChameleon
 
         /// <summary>
         /// Fills size² albedo pixels as (R, G, B, 255) and mask pixels as (metallic, G, B,
-        /// smoothness). G and B come from baseMaskPx, the wearer's original mask, when it is given
-        /// at the same size; otherwise they are 255 and 0, as in PaintTarget's fallback mask.
+        /// smoothness). G and B come from baseMaskPx, the wearer's original mask, when it is given;
+        /// otherwise they are 255 and 0, as in PaintTarget's fallback mask.
         /// </summary>
         public static void ExpandInto(byte[] planes, int size, Color32[] albedoPx, Color32[] maskPx, Color32[] baseMaskPx)
         {
             int area = size * size;
-            // A base baked at another size does not line up texel for texel, so it counts as absent.
-            bool useBase = baseMaskPx != null && baseMaskPx.Length == area;
+            bool useBase = baseMaskPx != null;
             for (int i = 0; i < area; i++)
             {
                 albedoPx[i] = new Color32(planes[i], planes[area + i], planes[2 * area + i], 255);
