@@ -438,12 +438,10 @@ namespace MechaChameleon
             Texture srcMask   = GetTex(originalMat, "_MaskMap");
 
             // With no source mask the fallback colour fills the map: R 1 and G 1, with B and A 0.
-            float grimeStrength = 1f, maskA = 0f;
-
             // Albedo is baked as sRGB colour; the mask is baked linear, so its channels are stored
             // as raw values and not gamma-converted.
             Albedo = Bake(srcAlbedo, size, false, Color.white);
-            Mask   = Bake(srcMask, size, true, new Color(grimeStrength, 1f, 0f, maskA));
+            Mask   = Bake(srcMask, size, true, new Color(1f, 1f, 0f, 0f));
             Albedo.name = "MechaChameleon_BaseColor";
             Mask.name   = "MechaChameleon_Mask";
             Albedo.wrapMode = Mask.wrapMode = TextureWrapMode.Repeat;
@@ -1064,7 +1062,6 @@ namespace MechaChameleon
                     edgeUses[key] = c + 1;
                 }
             }
-            int borders = 0;
             for (int tri = 0, i = 0; tri < tc; tri++, i += 3)
             {
                 for (int e = 0; e < 3; e++)
@@ -1073,7 +1070,7 @@ namespace MechaChameleon
                     long key = a < b ? ((long)a << 32) | (uint)b : ((long)b << 32) | (uint)a;
                     // One open edge is enough to flag the triangle; the break skips its other
                     // edges.
-                    if (edgeUses[key] < 2) { triOnUVBorder[tri] = true; borders++; break; }
+                    if (edgeUses[key] < 2) { triOnUVBorder[tri] = true; break; }
                 }
             }
         }
@@ -1456,7 +1453,7 @@ namespace MechaChameleon
 
             float gx = brushNormal.x, gy = brushNormal.y, gz = brushNormal.z;
 
-            Color32 pc = (Color32)b.Color;
+            Color32 pc = b.Color;
             byte cr = pc.r, cg = pc.g, cb = pc.b;
             // Rounded to the nearest byte: metallic 0.5 gives 128.
             byte mv = (byte)Mathf.Clamp((int)(b.Metallic * 255f + 0.5f), 0, 255);
@@ -1499,8 +1496,8 @@ namespace MechaChameleon
                 if (nx * gx + ny * gy + nz * gz <= 0f) continue;
 
                 float ax = wa.x, ay = wa.y, az = wa.z;
-                float bx2 = wb.x, by2 = wb.y, bz2 = wb.z;
-                float cx2 = wc.x, cy2 = wc.y, cz2 = wc.z;
+                float bx = wb.x, by = wb.y, bz = wb.z;
+                float cx = wc.x, cy = wc.y, cz = wc.z;
 
                 Vector2 ua = bakedUVs[ia], ub = bakedUVs[ib], uc = bakedUVs[ic];
                 // UVs are scaled to texel units so the loops below work in pixels. Positions off
@@ -1536,10 +1533,10 @@ namespace MechaChameleon
                 if (x1 < x0 || y1 < y0) continue;
 
                 // Edge terms hoisted out of the texel loops.
-                float dgh = pcy - pay;
-                float dgv = pcx - pax;
-                float dhw = pbx - pax;
-                float dhu = pby - pay;
+                float acV = pcy - pay;
+                float acU = pcx - pax;
+                float abU = pbx - pax;
+                float abV = pby - pay;
 
                 bool triTouched = false;
                 for (int y = y0; y <= y1; y++)
@@ -1547,17 +1544,17 @@ namespace MechaChameleon
                     int row = y * size;
                     // Texel centres lie at +0.5, so texel (10, 4) is tested at (10.5, 4.5) in
                     // texel space.
-                    float dyh = y + 0.5f - pay;
+                    float dv = y + 0.5f - pay;
 
                     for (int x = x0; x <= x1; x++)
                     {
-                        float dxh = x + 0.5f - pax;
+                        float du = x + 0.5f - pax;
 
                         // Solving the 2D system p - a = fw (b - a) + fv (c - a) with the hoisted
                         // edges gives fw for the second vertex and fv for the third; fu is what is
                         // left for the first.
-                        float fw = (dxh * dgh - dgv * dyh) * invDenom;
-                        float fv = (dhw * dyh - dxh * dhu) * invDenom;
+                        float fw = (du * acV - acU * dv) * invDenom;
+                        float fv = (abU * dv - du * abV) * invDenom;
                         float fu = 1f - fw - fv;
 
                         // All three weights non-negative means the texel centre lies inside the
@@ -1578,8 +1575,8 @@ namespace MechaChameleon
                             s = 1f / s;
                             cu *= s; cw *= s; cv *= s;
 
-                            float devU = dxh - (cw * dhw + cv * dgv);
-                            float devV = dyh - (cw * dhu + cv * dgh);
+                            float devU = du - (cw * abU + cv * acU);
+                            float devV = dv - (cw * abV + cv * acV);
                             // With 2 texels of padding, a texel up to 2 texels from the clamped
                             // point is accepted and painted as if it sat at that point.
                             if (devU * devU + devV * devV > devLimitSq) continue;
@@ -1588,9 +1585,9 @@ namespace MechaChameleon
 
                         // The same weights applied to the posed vertices give the texel's world
                         // position, so brush distance is measured on the body, not in UV space.
-                        float wx = ax * fu + bx2 * fw + cx2 * fv;
-                        float wy = ay * fu + by2 * fw + cy2 * fv;
-                        float wz = az * fu + bz2 * fw + cz2 * fv;
+                        float wx = ax * fu + bx * fw + cx * fv;
+                        float wy = ay * fu + by * fw + cy * fv;
+                        float wz = az * fu + bz * fw + cz * fv;
 
                         // Distance to the stroke segment.
                         float dx = wx - fx, dy = wy - fy, dz = wz - fz;
@@ -2174,7 +2171,7 @@ namespace MechaChameleon
             if (!IsReady) return;
             // Wrapped in a stroke so a fill becomes one undo step covering the whole map.
             BeginStroke();
-            Color32 c = (Color32)b.Color;
+            Color32 c = b.Color;
             
             // Diagnostic logging for material fill operation
             Plugin.Log.LogInfo($"[PaintTarget FillAll] Filling entire suit: Color=#{ColorUtility.ToHtmlStringRGB(c)} (RGBA: {c.r},{c.g},{c.b},{c.a}), Met={b.Metallic:0.00}, Smooth={b.Smoothness:0.00}");
@@ -2334,8 +2331,8 @@ namespace MechaChameleon
                 {
                     // While the game's third-person camera object is active, keep
                     // LOD1; otherwise let the group pick its own level again.
-                    GameObject magnet = GameObject.Find("ThridPersonCam");
-                    if (magnet != null && magnet.activeInHierarchy)
+                    GameObject thirdPersonCam = GameObject.Find("ThridPersonCam");
+                    if (thirdPersonCam != null && thirdPersonCam.activeInHierarchy)
                     {
                         lodGroup.ForceLOD(1);
                     }
@@ -2471,7 +2468,7 @@ namespace MechaChameleon
         private static string PathOf(Transform t)
         {
             // Builds a slash-separated path with the root first, for example Root/Body/Hat.
-            System.Text.StringBuilder sb = new System.Text.StringBuilder(t.name);
+            StringBuilder sb = new StringBuilder(t.name);
             for (Transform p = t.parent; p != null; p = p.parent) sb.Insert(0, p.name + "/");
             return sb.ToString();
         }
