@@ -117,7 +117,7 @@ namespace MechaChameleon
         /// True while the pick key was held on the previous editor frame, so the release is handled
         /// exactly once.
         /// </summary>
-        private bool pickingWithSpace;
+        private bool pickKeyHeld;
 
         /// <summary>Keyboard currently feeding text to the UI.</summary>
         private Keyboard textDevice;
@@ -628,15 +628,15 @@ namespace MechaChameleon
                 bool picking = kb[Plugin.PickKey.Value].isPressed && !uiCaptured;
                 if (picking)
                 {
-                    pickingWithSpace = true;
+                    pickKeyHeld = true;
                     shouldPickScreen = true;
                     pickScreenPos = screenPos;
                 }
-                else if (pickingWithSpace)
+                else if (pickKeyHeld)
                 {
                     // On release, the colour adopted last is recorded once in the UI history and a
                     // sound plays.
-                    pickingWithSpace = false;
+                    pickKeyHeld = false;
                     ui.Remember(ui.Tint, ui.Metallic, ui.Smoothness);
                     AudioSystem.PlaySample();
                 }
@@ -1184,8 +1184,7 @@ namespace MechaChameleon
                 if (histogram[n] > 0) meanLinear += histogram[n] * Mathf.Pow(n / 255f, 2.2f);
             meanLinear /= inside;
 
-            Color32[] colors; Color32[] layer; int s;
-            if (!target.TryGetSnapshot(out colors, out layer, out s)) return null;
+            if (!target.TryGetSnapshot(out Color32[] colors, out _, out _)) return null;
             if (colors == null) return null;
             // Keep the sample bounded whatever the paint resolution.
             int sampleStride = Math.Max(1, colors.Length / 60_000);
@@ -1216,8 +1215,8 @@ namespace MechaChameleon
                 // a gain of 5, entry 128 is 0.22 linear, 1.10 after gain and 0.91 after the
                 // shoulder, which gives an output of 245.
                 if (linear > 0.7f) linear = 0.7f + (linear - 0.7f) / (1f + (linear - 0.7f) * 2.2f);
-                float @out = Mathf.Pow(Mathf.Min(linear, 1f), 1f / 2.2f);
-                bright[k] = (byte)Mathf.Clamp(Mathf.RoundToInt(@out * 255f), 0, 255);
+                float encoded = Mathf.Pow(Mathf.Min(linear, 1f), 1f / 2.2f);
+                bright[k] = (byte)Mathf.Clamp(Mathf.RoundToInt(encoded * 255f), 0, 255);
             }
             return bright;
         }

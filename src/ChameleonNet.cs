@@ -581,8 +581,7 @@ namespace MechaChameleon
                 // The hello carries only the protocol byte.
                 using (var w = new FastBufferWriter(8, Allocator.Temp))
                 {
-                    byte proto = Protocol;
-                    w.WriteValueSafe(proto);
+                    w.WriteValueSafe(Protocol);
                     nm.CustomMessagingManager.SendNamedMessage(MsgHello, target, w, NetworkDelivery.Reliable);
                 }
             }

@@ -149,12 +149,12 @@ namespace MechaChameleon
                 {
                     if (m == null) continue;
 
-                    bool iface = false;
+                    bool isReplacement = false;
                     // Walks the whole inheritance chain, so a component several levels below the
                     // matching base type is still found.
                     for (var t = m.GetType(); t != null; t = t.BaseType)
-                        if (t.Name == "BodyReplacementBase") { iface = true; break; }
-                    if (!iface) continue;
+                        if (t.Name == "BodyReplacementBase") { isReplacement = true; break; }
+                    if (!isReplacement) continue;
 
                     // The first component whose replacementModel field holds a GameObject wins; a
                     // missing field or null value moves on to the next component.
