@@ -200,7 +200,7 @@ namespace MechaChameleon
 
             // Inner width divided by 0.75. For example, chooserW 320 gives 288 / 0.75 = 384, and
             // the chooser height is min(maxH, 384 + 170) = 554.
-            float portraitH = (chooserW - 32f) / 0.75f;
+            float portraitH = (chooserW - 32f) / ChameleonManager.PortraitAspect;
             float chooserH = Mathf.Min(maxH, portraitH + ChooserChrome);
             chooser = new Rect(shelf.xMax + CellGap, sh * 0.5f - chooserH * 0.5f, chooserW, chooserH);
 
@@ -686,10 +686,10 @@ namespace MechaChameleon
             Rounded(pic, hot ? new Color(0.1f, 0.1f, 0.1f, 0.62f) : new Color(0.02f, 0.02f, 0.02f, 0.35f), 6f);
 
             // A drawn cross rather than a glyph.
-            float click = Mathf.Min(24f, pic.width * 0.2f), thk = 2.5f;
+            float arm = Mathf.Min(24f, pic.width * 0.2f), thk = 2.5f;
             Vector2 ctr = pic.center;
-            Fill(new Rect(ctr.x - click, ctr.y - thk * 0.5f, click * 2f, thk), c);
-            Fill(new Rect(ctr.x - thk * 0.5f, ctr.y - click, thk, click * 2f), c);
+            Fill(new Rect(ctr.x - arm, ctr.y - thk * 0.5f, arm * 2f, thk), c);
+            Fill(new Rect(ctr.x - thk * 0.5f, ctr.y - arm, thk, arm * 2f), c);
 
             Centred(new Rect(cell.x, pic.yMax + 3f, cell.width, 18f), "NEW PRESET", stCell, c);
         }
@@ -1141,8 +1141,8 @@ namespace MechaChameleon
         /// </summary>
         float svTexHue = -1f;
         /// <summary>
-        /// The colour the ramp textures were last built for; any change to Tint triggers
-        /// RefreshRamps.
+        /// The hue, saturation and value the ramp textures were last built for; any change to them
+        /// triggers RefreshRamps.
         /// </summary>
         Color barCacheColor = Color.clear;
 
