@@ -1,5 +1,5 @@
 /*
- * Lobby sync. The job's test runs the plug-in here as the host against a second run of the example
+ * Lobby sync. The sync test runs the plug-in here as the host against a second run of the example
  * host as a client, over loopback. The rules test talks to the plug-in's host through a raw client
  * of the networking stand-in in this process, sending hand-made hellos and chunks.
  */
@@ -37,7 +37,7 @@ namespace MechaChameleon.Tests
         }
 
         [Fact]
-        public void J14_ASuitFilledOnAClientIsWornOnTheHostUntilTheClientLeaves()
+        public void ASuitFilledOnAClientIsWornOnTheHostUntilTheClientLeaves()
         {
             int port = FreePort();
             using var g = new Game("", "--host", port.ToString());

@@ -1,9 +1,9 @@
 /*
- * The rules, branches and error paths the jobs rest on: the paint codec, undo limits, loading paint
- * of another size, the preset library's handling of folders on disk, the eyedropper's screen-pixel
- * setting, the camera's clamps, forced direct drawing, the input gate without a manager, a player
- * without a camera and a body mesh that is not readable. Remote suits on LODs and corpses are
- * checked with lobby sync.
+ * The rules, branches and error paths the plug-in rests on: the paint codec, undo limits, loading
+ * paint of another size, the preset library's handling of folders on disk, the eyedropper's
+ * screen-pixel setting, the camera's clamps, forced direct drawing, the input gate without a
+ * manager, a player without a camera and a body mesh that is not readable. Remote suits on LODs and
+ * corpses are checked with lobby sync.
  */
 using System;
 using System.IO;
